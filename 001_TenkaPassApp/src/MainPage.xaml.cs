@@ -1,0 +1,10 @@
+namespace TenkaPass.App
+{
+    public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
+    {
+        /// <summary>
+        /// Loads the XAML that mounts Home into index.html's #app element.
+        /// </summary>
+        public MainPage() => InitializeComponent();
+    }
+}
