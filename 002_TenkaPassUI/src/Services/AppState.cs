@@ -272,7 +272,7 @@ public sealed class AppState : IAsyncDisposable
             }
 
             if (Vault.Settings.SyncOnStartup && Sync.IsConfigured)
-                _ = Sync.SyncNowAsync(includeAttachments: false);
+                _ = Sync.SyncNowAsync(auto: false);
 
             return null;
         }
@@ -629,11 +629,12 @@ public sealed class AppState : IAsyncDisposable
             // The file's own password is passed, which need not match the current master password.
             await RunBusyAsync("Decrypting backup…", () => Vault.ImportAsync(_pendingImportContent, ImportPassword));
             ShowImport = false;
+            FatalError = null;
             _pendingImportContent = null;
             ImportPassword = "";
             ImportFileName = null;
             Notify("Vault imported and unlocked.", ToastKind.Success);
-            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(includeAttachments: false);
+            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(auto: false);
             return true;
         }
         catch (WrongPasswordException)
@@ -691,7 +692,7 @@ public sealed class AppState : IAsyncDisposable
         {
             await RunBusyAsync("Linking this vault to your account…", () => _account.LinkAccountAsync(email));
             Notify("Account linked. This vault will now sync.", ToastKind.Success);
-            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(includeAttachments: false);
+            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(auto: false);
             return null;
         }
         catch (Exception ex)
@@ -712,7 +713,7 @@ public sealed class AppState : IAsyncDisposable
                 await Vault.SaveSettingsAsync();
             });
             Notify("Account connected.", ToastKind.Success);
-            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(includeAttachments: false);
+            if (Sync.IsConfigured) _ = Sync.SyncNowAsync(auto: false);
             return null;
         }
         catch (Exception ex)

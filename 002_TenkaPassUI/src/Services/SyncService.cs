@@ -3,8 +3,6 @@ using TenkaPass.Core.Sync;
 
 namespace TenkaPass.UI.Services;
 
-public enum SyncState { Idle, NotConfigured, Syncing, Success, Error }
-
 /// <summary>
 /// Coordinates sync with the vault's backend. State changes are pushed via
 /// <see cref="Changed"/> so the UI can re-render without polling.

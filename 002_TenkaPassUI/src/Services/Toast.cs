@@ -1,5 +1,3 @@
-using TenkaPass.Core.Session;
-
 namespace TenkaPass.UI.Services;
 
 /// <summary>
