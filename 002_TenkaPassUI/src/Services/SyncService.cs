@@ -17,6 +17,7 @@ public sealed class SyncService : IAsyncDisposable
     private CancellationTokenSource? _debounce;
     private Task? _loop;
     private bool _started;
+    private bool _disposed;
     private DateTimeOffset _lastAutoCheck = DateTimeOffset.MinValue;
 
     public event Action? Changed;
@@ -176,10 +177,13 @@ public sealed class SyncService : IAsyncDisposable
 
     /// <summary>
     /// Unsubscribes first so vault events during shutdown cannot start a new debounce, then cancels
-    /// and awaits the loop before disposing the semaphore it uses.
+    /// and awaits the loop before disposing the semaphore it uses. AppState and the container both
+    /// dispose this service, so a second call returns at once.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        if (_disposed) return;
+        _disposed = true;
         _vault.StateChanged -= OnVaultChanged;
         _lifetime.Cancel();
         _debounce?.Cancel();
