@@ -30,6 +30,11 @@ public sealed class SyncEngine(VaultService vault)
         var stored = await remote.DownloadAsync(ct);
         if (stored is null) return await UploadAsync(remote, null, ct);
 
+        var theirs = TenkaPassJson.DeserializeEnvelope(stored.Content)
+            ?? throw new TenkaPassException("The vault stored remotely cannot be read.");
+        if (!string.Equals(theirs.VaultId, local.VaultId, StringComparison.Ordinal))
+            throw new TenkaPassException("The remote holds a different vault. Nothing was changed on this device.");
+
         // A device that never synced with this copy reconciles with it even when the tag matches.
         if (stored.ETag == settings.LastRemoteETag && settings.LastSyncAt is not null)
         {
@@ -37,11 +42,6 @@ public sealed class SyncEngine(VaultService vault)
             await vault.RecordSyncAsync(stored.ETag, vault.LocalRevision, ct);
             return new SyncOutcome(SyncAction.UpToDate);
         }
-
-        var theirs = TenkaPassJson.DeserializeEnvelope(stored.Content)
-            ?? throw new TenkaPassException("The vault stored remotely cannot be read.");
-        if (!string.Equals(theirs.VaultId, local.VaultId, StringComparison.Ordinal))
-            throw new TenkaPassException("The remote holds a different vault. Nothing was changed on this device.");
 
         if (!vault.HasUnsyncedChanges)
         {
