@@ -105,7 +105,7 @@ public sealed class AccountTests(AccountServerFixture server) : IClassFixture<Ac
     }
 
     [Fact]
-    public async Task Verification_checkout_sign_out_and_delete_account()
+    public async Task Verification_checkout_sign_out_reconnect_and_delete_account()
     {
         var email = NewEmail();
         await using var device = await Device.StartAsync(server);
@@ -131,6 +131,10 @@ public sealed class AccountTests(AccountServerFixture server) : IClassFixture<Ac
         Assert.False(device.Account.IsSignedIn);
         Assert.Equal("", device.Vault.Settings.SyncProvider);
         Assert.True(device.Vault.IsUnlocked);
+
+        Assert.Null(await device.App.ConnectAccountAsync());
+        Assert.True(device.Account.IsSignedIn);
+        Assert.Equal("account", device.Vault.Settings.SyncProvider);
 
         await device.Account.DeleteAccountAsync();
         Assert.Null(server.Store.Find(email));
