@@ -6,6 +6,9 @@ using TenkaPass.Stubs.MauiHost;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://localhost:5090");
+// The UI's stylesheet and script and Blazor's own script are served from the build output.
+builder.WebHost.UseStaticWebAssets();
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.Services.AddTenkaPass(builder.Configuration["data"] ?? ".tenkapass-data");
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 var app = builder.Build();
