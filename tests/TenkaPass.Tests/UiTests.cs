@@ -159,6 +159,8 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         home.WaitForAssertion(() => Assert.True(Vault.Entries.Single(e => e.Title == "Alpha").Favorite), Wait);
         home.FindAll(".side-row").First(b => b.TextContent.Contains("Favourites")).Click();
         Assert.Equal(["Alpha"], ListedTitles(home));
+        home.FindAll(".side-row").First(b => b.TextContent.Contains("All items")).Click();
+        Assert.Equal(3, ListedTitles(home).Length);
     }
 
     [Fact]

@@ -305,6 +305,7 @@ public sealed class AppState : IAsyncDisposable
     public Task SelectFolderAsync(Guid? folderId) => WithDraftGuardAsync(() =>
     {
         SelectedFolderId = folderId;
+        FavoritesOnly = false;
         SelectedEntryId = null;
         Draft = null;
         DraftDirty = false;
