@@ -278,4 +278,25 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         home.WaitForElement("#vault-email", Wait);
         Assert.False(File.Exists(Path.Combine(_folder.Path, "vault.tenkapass")));
     }
+
+    [Fact]
+    public async Task A_backup_imported_from_the_fatal_screen_opens_the_workspace()
+    {
+        string backup;
+        using (var other = new TempFolder())
+        {
+            var source = new VaultService(new Core.Storage.FileVaultStore(other.Path));
+            await CreateLocalAsync(source, "Saved");
+            backup = await source.ExportAsync();
+        }
+        Directory.CreateDirectory(Path.Combine(_folder.Path, "import"));
+        await File.WriteAllTextAsync(Path.Combine(_folder.Path, "import", "backup.tenkapass"), backup);
+        await File.WriteAllTextAsync(Path.Combine(_folder.Path, "vault.tenkapass"), "damaged");
+
+        var home = await StartAsync();
+        Button(home, "Import backup").Click();
+        home.WaitForElement("#import-password", Wait).Change(Password);
+        home.Find(".modal form").Submit();
+        home.WaitForAssertion(() => Assert.Equal(["Saved"], ListedTitles(home)), Wait);
+    }
 }

@@ -67,14 +67,7 @@ public sealed class KdfLookup
 {
     public KdfConfig Kdf { get; set; } = new();
 
-    public KdfConfig ToKdfConfig() => new()
-    {
-        Algorithm = Kdf.Algorithm,
-        Salt = Kdf.Salt,
-        Iterations = Kdf.Iterations,
-        MemoryKiB = Kdf.MemoryKiB,
-        Parallelism = Kdf.Parallelism,
-    };
+    public KdfConfig ToKdfConfig() => Kdf;
 }
 
 /// <summary>A page of the server's to send the user to (checkout, billing portal).</summary>
