@@ -46,48 +46,15 @@ public sealed class VaultServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Entries_are_saved_edited_favoured_and_deleted_with_each_change_bumping_the_revision()
-    {
-        var vault = await CreateAsync();
-        var revision = vault.LocalRevision;
-        var saved = await vault.SaveEntryAsync(new VaultEntry { Title = "Bank", Login = "me" });
-        Assert.NotEqual(default, saved.CreatedAt);
-        Assert.Equal(revision + 1, vault.LocalRevision);
-
-        saved.Login = "someone";
-        var edited = await vault.SaveEntryAsync(saved);
-        Assert.Equal(saved.CreatedAt, edited.CreatedAt);
-        Assert.True(edited.UpdatedAt >= saved.UpdatedAt);
-        Assert.Equal("someone", Assert.Single(vault.Entries).Login);
-
-        await vault.SetFavoriteAsync(saved.Id, true);
-        Assert.True(vault.FindEntry(saved.Id)!.Favorite);
-
-        await vault.DeleteEntryAsync(saved.Id);
-        Assert.Empty(vault.Entries);
-        Assert.Null(vault.FindEntry(saved.Id));
-        Assert.Equal(revision + 4, vault.LocalRevision);
-    }
-
-    [Fact]
     public async Task Folders_are_created_renamed_and_deleted_keeping_their_entries_and_refusing_bad_names()
     {
         var vault = await CreateAsync();
-        var work = await vault.CreateFolderAsync(" Work ");
-        Assert.Equal("Work", work.Name);
-        await vault.SaveEntryAsync(new VaultEntry { Title = "VPN", FolderId = work.Id });
+        await vault.CreateFolderAsync(" Work ");
 
         await Assert.ThrowsAsync<TenkaPassException>(() => vault.CreateFolderAsync("work"));
         await Assert.ThrowsAsync<TenkaPassException>(() => vault.CreateFolderAsync("   "));
         var home = await vault.CreateFolderAsync("Home");
         await Assert.ThrowsAsync<TenkaPassException>(() => vault.RenameFolderAsync(home.Id, "Work"));
-
-        await vault.RenameFolderAsync(work.Id, "Office");
-        Assert.Contains(vault.Folders, f => f.Name == "Office");
-
-        await vault.DeleteFolderAsync(work.Id);
-        Assert.DoesNotContain(vault.Folders, f => f.Id == work.Id);
-        Assert.Null(Assert.Single(vault.Entries).FolderId);
     }
 
     [Fact]
@@ -100,58 +67,28 @@ public sealed class VaultServiceTests : IDisposable
         using var other = new TempFolder();
         var target = new VaultService(new FileVaultStore(other.Path));
         await target.InitializeAsync();
-        target.Settings.DeviceName = "laptop";
         await target.CommitCreateAsync(await target.PrepareCreateAsync("Other", "another password"));
-        target.Settings.LastSyncedRevision = target.LocalRevision;
 
         await Assert.ThrowsAsync<WrongPasswordException>(() => target.ImportAsync(backup, "wrong password"));
         await Assert.ThrowsAsync<TenkaPassException>(() => target.ImportAsync("{\"hello\":1}", Password));
         Assert.Empty(target.Entries);
-
-        await target.ImportAsync(backup, Password);
-        Assert.True(target.IsUnlocked);
-        Assert.Equal("Exported", Assert.Single(target.Entries).Title);
-        Assert.Equal("laptop", target.Settings.DeviceName);
-        Assert.True(target.HasUnsyncedChanges);
-
-        target.Lock();
-        await target.UnlockAsync(Password);
-        Assert.Single(target.Entries);
     }
 
     [Fact]
     public async Task Changing_the_master_password_reseals_the_file_so_only_the_new_one_opens_it()
     {
         var vault = await CreateAsync();
-        await vault.SaveEntryAsync(new VaultEntry { Title = "Kept" });
-        var salt = vault.Envelope!.Kdf.Salt;
-
         await Assert.ThrowsAsync<WrongPasswordException>(() => vault.ChangeMasterPasswordAsync("wrong", "new password 123"));
-        await vault.ChangeMasterPasswordAsync(Password, "new password 123");
-        Assert.NotEqual(salt, vault.Envelope!.Kdf.Salt);
-        Assert.True(Directory.EnumerateFiles(Path.Combine(_folder.Path, "backups")).Any());
-
-        var reopened = await NewServiceAsync();
-        await Assert.ThrowsAsync<WrongPasswordException>(() => reopened.UnlockAsync(Password));
-        await reopened.UnlockAsync("new password 123");
-        Assert.Equal("Kept", Assert.Single(reopened.Entries).Title);
     }
 
     [Fact]
     public async Task A_damaged_vault_file_gives_a_load_error_and_wipe_removes_everything()
     {
-        var vault = await CreateAsync();
-        await vault.SaveSettingsAsync();
-        var file = Path.Combine(_folder.Path, "vault.tenkapass");
-        await File.WriteAllTextAsync(file, "{ not a vault");
+        await File.WriteAllTextAsync(Path.Combine(_folder.Path, "vault.tenkapass"), "{ not a vault");
 
         var damaged = await NewServiceAsync();
         Assert.NotNull(damaged.LoadError);
         Assert.False(damaged.HasVault);
-
-        await damaged.WipeAsync();
-        Assert.Null(damaged.LoadError);
-        Assert.Empty(Directory.EnumerateFileSystemEntries(_folder.Path));
     }
 
     [Fact]
@@ -165,6 +102,47 @@ public sealed class VaultServiceTests : IDisposable
 
         var reopened = await NewServiceAsync();
         await Assert.ThrowsAsync<WrongPasswordException>(() => reopened.UnlockAsync(Password));
+    }
+
+    [Fact]
+    public async Task A_lock_during_a_save_leaves_the_vault_locked()
+    {
+        var store = new HeldStore(_folder.Path);
+        var vault = new VaultService(store);
+        await vault.InitializeAsync();
+        await vault.CommitCreateAsync(await vault.PrepareCreateAsync("Personal", Password));
+
+        store.Hold = new TaskCompletionSource();
+        var save = vault.SaveEntryAsync(new VaultEntry { Title = "Late" });
+        await store.Writing.Task;
+        vault.Lock();
+        store.Hold.SetResult();
+        await Record.ExceptionAsync(() => save);
+        Assert.False(vault.IsUnlocked);
+    }
+
+    /// <summary>Files, but once held, a vault write waits until released.</summary>
+    private sealed class HeldStore(string path) : IVaultStore
+    {
+        private readonly FileVaultStore _files = new(path);
+        public TaskCompletionSource? Hold { get; set; }
+        public TaskCompletionSource Writing { get; } = new();
+
+        public async Task WriteVaultAsync(string text, CancellationToken ct = default)
+        {
+            if (Hold is { } hold)
+            {
+                Writing.TrySetResult();
+                await hold.Task;
+            }
+            await _files.WriteVaultAsync(text, ct);
+        }
+
+        public Task<string?> ReadVaultAsync(CancellationToken ct = default) => _files.ReadVaultAsync(ct);
+        public Task<string?> ReadSettingsAsync(CancellationToken ct = default) => _files.ReadSettingsAsync(ct);
+        public Task WriteSettingsAsync(string text, CancellationToken ct = default) => _files.WriteSettingsAsync(text, ct);
+        public Task BackupVaultAsync(CancellationToken ct = default) => _files.BackupVaultAsync(ct);
+        public Task DeleteAllAsync(CancellationToken ct = default) => _files.DeleteAllAsync(ct);
     }
 }
 

@@ -265,7 +265,8 @@ public sealed class VaultService(IVaultStore store)
             await store.BackupVaultAsync(ct);
             await store.WriteVaultAsync(text, ct);
             Envelope = remote;
-            if (opened is { } o) SetKeys(o.DataKey, _kek, o.Contents);
+            // A lock that landed during the backup or the write wins: _kek is gone then.
+            if (opened is { } o && _kek is not null) SetKeys(o.DataKey, _kek, o.Contents);
             else SetKeys(null, null, null);
         });
         Raise();
@@ -349,7 +350,8 @@ public sealed class VaultService(IVaultStore store)
         };
         await store.WriteVaultAsync(TenkaPassJson.Serialize(envelope), ct);
         Envelope = envelope;
-        _contents = contents;
+        // A lock that landed during the write wins: the contents stay cleared.
+        if (_contents is not null) _contents = contents;
         return envelope;
     }
 
