@@ -3,6 +3,7 @@ using TenkaPass.Core.Accounts;
 using TenkaPass.Core.Models;
 using TenkaPass.Core.Serialization;
 using TenkaPass.Stubs.AccountServer;
+using TenkaPass.UI.Services;
 
 namespace TenkaPass.Tests;
 
@@ -110,6 +111,9 @@ public sealed class AccountTests(AccountServerFixture server) : IClassFixture<Ac
         Assert.Null(await device.App.ConnectAccountAsync());
         Assert.True(device.Account.IsSignedIn);
         Assert.Equal("account", device.Vault.Settings.SyncProvider);
+        // The sync that reconnecting starts ends before the account is deleted.
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (device.Sync.State == SyncState.Syncing && DateTime.UtcNow < deadline) await Task.Delay(50);
 
         await device.Account.DeleteAccountAsync();
         Assert.Null(server.Store.Find(email));
