@@ -32,7 +32,8 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         await Device.PointAtAsync(Vault, server);
         if (arrange is not null) await arrange(Vault);
         var home = _ctx.Render<Home>();
-        home.WaitForAssertion(() => Assert.True(App.Ready), Wait);
+        // Ready is set before the render that shows it; wait for that render, not the flag alone.
+        home.WaitForAssertion(() => Assert.True(App.Ready && home.FindAll(".boot").Count == 0), Wait);
         return home;
     }
 
@@ -42,16 +43,23 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         foreach (var title in titles) await vault.SaveEntryAsync(new VaultEntry { Title = title, Login = title.ToLowerInvariant() + "@example.com" });
     }
 
-    private static IElement Button(IRenderedComponent<Home> home, string text)
+    /// <summary>
+    /// Waits for the button, then finds and clicks it in one turn of the renderer's dispatcher, so that no render
+    /// from AppState, a sync or a toast lands between the two. Every event in these tests is fired that way.
+    /// </summary>
+    private static async Task ClickAsync(IRenderedComponent<Home> home, string text)
     {
-        IElement? button = null;
-        home.WaitForAssertion(() => button = Assert.IsAssignableFrom<IElement>(home.FindAll("button").FirstOrDefault(
-            b => b.TextContent.Trim() == text || b.GetAttribute("title") == text || b.GetAttribute("aria-label") == text)), Wait);
-        return button!;
+        IElement? Find() => home.FindAll("button").FirstOrDefault(
+            b => b.TextContent.Trim() == text || b.GetAttribute("title") == text || b.GetAttribute("aria-label") == text);
+        home.WaitForAssertion(() => Assert.NotNull(Find()), Wait);
+        await home.InvokeAsync(() => Find()!.Click());
     }
 
-    private static void Confirm(IRenderedComponent<Home> home, string label)
-        => home.WaitForElement(".modal-backdrop.confirm", Wait).QuerySelectorAll("button").First(b => b.TextContent == label).Click();
+    private static async Task ConfirmAsync(IRenderedComponent<Home> home, string label)
+    {
+        home.WaitForElement(".modal-backdrop.confirm", Wait);
+        await home.InvokeAsync(() => home.Find(".modal-backdrop.confirm").QuerySelectorAll("button").First(b => b.TextContent == label).Click());
+    }
 
     private static string[] ListedTitles(IRenderedComponent<Home> home)
         => home.FindAll(".entry-row .entry-title").Select(e => e.TextContent.Trim()).ToArray();
@@ -61,20 +69,20 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     {
         var home = await StartAsync();
         var email = $"ui-{Guid.NewGuid():N}@example.com";
-        home.Find("#vault-email").Input(email);
-        home.Find("#master-password").Input("short");
-        home.Find("#confirm-password").Input("short");
-        home.Find("form").Submit();
+        await home.InvokeAsync(() => home.Find("#vault-email").Input(email));
+        await home.InvokeAsync(() => home.Find("#master-password").Input("short"));
+        await home.InvokeAsync(() => home.Find("#confirm-password").Input("short"));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForAssertion(() => Assert.Contains("at least 10 characters", home.Find(".error").TextContent), Wait);
 
-        home.Find("#master-password").Input(Password);
-        home.Find("#confirm-password").Input(Password + "x");
-        home.Find("form").Submit();
+        await home.InvokeAsync(() => home.Find("#master-password").Input(Password));
+        await home.InvokeAsync(() => home.Find("#confirm-password").Input(Password + "x"));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForAssertion(() => Assert.Contains("do not match", home.Find(".error").TextContent), Wait);
         Assert.False(Vault.HasVault);
 
-        home.Find("#confirm-password").Input(Password);
-        home.Find("form").Submit();
+        await home.InvokeAsync(() => home.Find("#confirm-password").Input(Password));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForElement(".workspace", Wait);
         Assert.NotNull(server.Store.Find(email));
         Assert.True(App.IsSignedIn);
@@ -92,10 +100,10 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         }
 
         var home = await StartAsync();
-        Button(home, "Sign in").Click();
-        home.Find("#signin-email").Input(email);
-        home.Find("#signin-password").Input(Password);
-        home.Find("form").Submit();
+        await ClickAsync(home, "Sign in");
+        await home.InvokeAsync(() => home.Find("#signin-email").Input(email));
+        await home.InvokeAsync(() => home.Find("#signin-password").Input(Password));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForAssertion(() => Assert.Equal(["Restored"], ListedTitles(home)), Wait);
     }
 
@@ -107,15 +115,15 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
             await CreateLocalAsync(vault, "Mail");
             vault.Lock();
         });
-        home.Find("#unlock-password").Input("wrong password");
-        home.Find("form").Submit();
+        await home.InvokeAsync(() => home.Find("#unlock-password").Input("wrong password"));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForAssertion(() => Assert.Contains("not correct", home.Find(".error").TextContent), Wait);
 
-        home.Find("#unlock-password").Input(Password);
-        home.Find("form").Submit();
+        await home.InvokeAsync(() => home.Find("#unlock-password").Input(Password));
+        await home.InvokeAsync(() => home.Find("form").Submit());
         home.WaitForAssertion(() => Assert.Equal(["Mail"], ListedTitles(home)), Wait);
 
-        Button(home, "Lock vault").Click();
+        await ClickAsync(home, "Lock vault");
         home.WaitForElement("#unlock-password", Wait);
         Assert.False(Vault.IsUnlocked);
     }
@@ -124,20 +132,20 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     public async Task An_entry_is_created_edited_and_deleted_after_confirming()
     {
         var home = await StartAsync(vault => CreateLocalAsync(vault));
-        Button(home, "New entry").Click();
-        home.Find("#entry-title").Input("GitHub");
-        home.Find("#entry-password").Input("hunter2hunter2");
-        Button(home, "Save entry").Click();
+        await ClickAsync(home, "New entry");
+        await home.InvokeAsync(() => home.Find("#entry-title").Input("GitHub"));
+        await home.InvokeAsync(() => home.Find("#entry-password").Input("hunter2hunter2"));
+        await ClickAsync(home, "Save entry");
         home.WaitForAssertion(() => Assert.Equal(["GitHub"], ListedTitles(home)), Wait);
 
-        Button(home, "Edit entry").Click();
-        home.Find("#entry-login").Input("octocat");
-        Button(home, "Save entry").Click();
+        await ClickAsync(home, "Edit entry");
+        await home.InvokeAsync(() => home.Find("#entry-login").Input("octocat"));
+        await ClickAsync(home, "Save entry");
         home.WaitForAssertion(() => Assert.Equal("octocat", Assert.Single(Vault.Entries).Login), Wait);
 
-        Button(home, "Delete").Click();
+        await ClickAsync(home, "Delete");
         Assert.Single(Vault.Entries);
-        Confirm(home, "Delete");
+        await ConfirmAsync(home, "Delete");
         home.WaitForAssertion(() => Assert.Empty(Vault.Entries), Wait);
         Assert.Empty(ListedTitles(home));
     }
@@ -148,18 +156,18 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         var home = await StartAsync(vault => CreateLocalAsync(vault, "Bank", "Alpha", "Zoo"));
         Assert.Equal(["Alpha", "Bank", "Zoo"], ListedTitles(home));
 
-        home.Find(".search input").Input("BANK@");
+        await home.InvokeAsync(() => home.Find(".search input").Input("BANK@"));
         Assert.Equal(["Bank"], ListedTitles(home));
-        home.Find(".search input").Input("");
+        await home.InvokeAsync(() => home.Find(".search input").Input(""));
 
-        home.Find("select.select").Change("Created");
+        await home.InvokeAsync(() => home.Find("select.select").Change("Created"));
         Assert.Equal(["Zoo", "Alpha", "Bank"], ListedTitles(home));
 
-        home.FindAll(".entry-row")[1].QuerySelectorAll("button").First(b => b.GetAttribute("title") == "Add favourite").Click();
+        await home.InvokeAsync(() => home.FindAll(".entry-row")[1].QuerySelectorAll("button").First(b => b.GetAttribute("title") == "Add favourite").Click());
         home.WaitForAssertion(() => Assert.True(Vault.Entries.Single(e => e.Title == "Alpha").Favorite), Wait);
-        home.FindAll(".side-row").First(b => b.TextContent.Contains("Favourites")).Click();
+        await home.InvokeAsync(() => home.FindAll(".side-row").First(b => b.TextContent.Contains("Favourites")).Click());
         Assert.Equal(["Alpha"], ListedTitles(home));
-        home.FindAll(".side-row").First(b => b.TextContent.Contains("All items")).Click();
+        await home.InvokeAsync(() => home.FindAll(".side-row").First(b => b.TextContent.Contains("All items")).Click());
         Assert.Equal(3, ListedTitles(home).Length);
     }
 
@@ -167,18 +175,18 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     public async Task Folders_are_added_renamed_and_deleted_keeping_their_entries()
     {
         var home = await StartAsync(vault => CreateLocalAsync(vault, "Router"));
-        Button(home, "New folder").Click();
-        home.Find(".folder-input input").Input("Home");
-        home.Find(".folder-input input").KeyDown("Enter");
+        await ClickAsync(home, "New folder");
+        await home.InvokeAsync(() => home.Find(".folder-input input").Input("Home"));
+        await home.InvokeAsync(() => home.Find(".folder-input input").KeyDown("Enter"));
         home.WaitForAssertion(() => Assert.Contains("Home", home.Find(".folder-row .name").TextContent), Wait);
 
-        Button(home, "Rename folder").Click();
-        home.Find(".folder-row input").Input("House");
-        home.Find(".folder-row input").KeyDown("Enter");
+        await ClickAsync(home, "Rename folder");
+        await home.InvokeAsync(() => home.Find(".folder-row input").Input("House"));
+        await home.InvokeAsync(() => home.Find(".folder-row input").KeyDown("Enter"));
         home.WaitForAssertion(() => Assert.Equal("House", Assert.Single(Vault.Folders).Name), Wait);
 
-        Button(home, "Delete folder").Click();
-        Confirm(home, "Delete");
+        await ClickAsync(home, "Delete folder");
+        await ConfirmAsync(home, "Delete");
         home.WaitForAssertion(() => Assert.Empty(Vault.Folders), Wait);
         Assert.Single(Vault.Entries);
     }
@@ -187,11 +195,11 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     public async Task The_generator_fills_the_draft_password()
     {
         var home = await StartAsync(vault => CreateLocalAsync(vault));
-        Button(home, "New entry").Click();
+        await ClickAsync(home, "New entry");
         App.OpenGenerator();
         var generated = home.WaitForElement(".generated code", Wait).TextContent;
         Assert.Equal(20, generated.Length);
-        Button(home, "Use password").Click();
+        await ClickAsync(home, "Use password");
         Assert.Equal(App.GeneratorResult, App.Draft!.Password);
         Assert.True(App.DraftDirty);
     }
@@ -207,7 +215,7 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
             await vault.SaveSettingsAsync();
         });
         var clipboard = Path.Combine(_folder.Path, "clipboard.txt");
-        home.Find(".entry-row").QuerySelectorAll("button").First(b => b.GetAttribute("title") == "Copy password").Click();
+        await home.InvokeAsync(() => home.Find(".entry-row").QuerySelectorAll("button").First(b => b.GetAttribute("title") == "Copy password").Click());
         home.WaitForAssertion(() => Assert.Equal("s3cret-value", File.ReadAllText(clipboard)), Wait);
         home.WaitForAssertion(() => Assert.Equal("", File.ReadAllText(clipboard)), Wait);
     }
@@ -216,10 +224,10 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     public async Task Settings_are_saved_from_the_panel()
     {
         var home = await StartAsync(vault => CreateLocalAsync(vault));
-        Button(home, "Settings").Click();
-        home.Find("#auto-lock").Change("12");
-        home.Find("#device-name").Change("Test laptop");
-        Button(home, "Save settings").Click();
+        await ClickAsync(home, "Settings");
+        await home.InvokeAsync(() => home.Find("#auto-lock").Change("12"));
+        await home.InvokeAsync(() => home.Find("#device-name").Change("Test laptop"));
+        await ClickAsync(home, "Save settings");
         home.WaitForAssertion(() => Assert.Empty(home.FindAll(".modal")), Wait);
 
         var stored = new VaultService(new Core.Storage.FileVaultStore(_folder.Path));
@@ -232,12 +240,12 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
     public async Task The_master_password_is_changed_from_its_panel()
     {
         var home = await StartAsync(vault => CreateLocalAsync(vault, "Kept"));
-        Button(home, "Settings").Click();
-        Button(home, "Change master password").Click();
-        home.Find("#current-password").Change(Password);
-        home.Find("#next-password").Input("the new password");
-        home.Find("#confirm-password").Change("the new password");
-        home.Find(".modal form").Submit();
+        await ClickAsync(home, "Settings");
+        await ClickAsync(home, "Change master password");
+        await home.InvokeAsync(() => home.Find("#current-password").Change(Password));
+        await home.InvokeAsync(() => home.Find("#next-password").Input("the new password"));
+        await home.InvokeAsync(() => home.Find("#confirm-password").Change("the new password"));
+        await home.InvokeAsync(() => home.Find(".modal form").Submit());
         home.WaitForAssertion(() => Assert.Empty(home.FindAll(".modal")), Wait);
 
         Vault.Lock();
@@ -256,12 +264,12 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         await Vault.DeleteEntryAsync(Vault.Entries[0].Id);
 
         await home.InvokeAsync(App.PickImportFileAsync);
-        home.Find("#import-password").Change("wrong password");
-        home.Find(".modal form").Submit();
+        await home.InvokeAsync(() => home.Find("#import-password").Change("wrong password"));
+        await home.InvokeAsync(() => home.Find(".modal form").Submit());
         home.WaitForAssertion(() => Assert.Contains("Wrong password", home.Find(".modal .error").TextContent), Wait);
 
-        home.Find("#import-password").Change(Password);
-        home.Find(".modal form").Submit();
+        await home.InvokeAsync(() => home.Find("#import-password").Change(Password));
+        await home.InvokeAsync(() => home.Find(".modal form").Submit());
         home.WaitForAssertion(() => Assert.Equal(["Backed up"], ListedTitles(home)), Wait);
         home.WaitForAssertion(() => Assert.False(App.ShowImport), Wait);
     }
@@ -272,9 +280,9 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         await File.WriteAllTextAsync(Path.Combine(_folder.Path, "vault.tenkapass"), "damaged");
         var home = await StartAsync();
         home.WaitForElement(".fatal", Wait);
-        Button(home, "Delete local vault").Click();
+        await ClickAsync(home, "Delete local vault");
         Assert.True(File.Exists(Path.Combine(_folder.Path, "vault.tenkapass")));
-        Confirm(home, "Delete local vault");
+        await ConfirmAsync(home, "Delete local vault");
         home.WaitForElement("#vault-email", Wait);
         Assert.False(File.Exists(Path.Combine(_folder.Path, "vault.tenkapass")));
     }
@@ -294,9 +302,10 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         await File.WriteAllTextAsync(Path.Combine(_folder.Path, "vault.tenkapass"), "damaged");
 
         var home = await StartAsync();
-        Button(home, "Import backup").Click();
-        home.WaitForElement("#import-password", Wait).Change(Password);
-        home.Find(".modal form").Submit();
+        await ClickAsync(home, "Import backup");
+        home.WaitForElement("#import-password", Wait);
+        await home.InvokeAsync(() => home.Find("#import-password").Change(Password));
+        await home.InvokeAsync(() => home.Find(".modal form").Submit());
         home.WaitForAssertion(() => Assert.Equal(["Saved"], ListedTitles(home)), Wait);
     }
 }
