@@ -115,6 +115,12 @@ public sealed class AccountTests(AccountServerFixture server) : IClassFixture<Ac
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (device.Sync.State == SyncState.Syncing && DateTime.UtcNow < deadline) await Task.Delay(50);
 
+        // A session for another email than the settings name is dropped when the fresh login fails.
+        device.Vault.Settings.AccountEmail = NewEmail();
+        Assert.NotNull(await device.Account.AuthenticateAsync());
+        Assert.False(device.Account.IsSignedIn);
+        device.Vault.Settings.AccountEmail = email;
+
         await device.Account.DeleteAccountAsync();
         Assert.Null(server.Store.Find(email));
         Assert.False(device.Vault.HasVault);

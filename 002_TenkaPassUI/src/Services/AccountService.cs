@@ -223,6 +223,8 @@ public sealed class AccountService
         {
             return null;
         }
+        // Any other session is dropped first, so a failed login leaves the session empty.
+        _session.Clear();
 
         try
         {

@@ -189,6 +189,8 @@ public sealed class AppState : IAsyncDisposable
         await Vault.WipeAsync();
         FatalError = null;
         Draft = null;
+        DraftDirty = false;
+        IsNewEntry = false;
         IsEditingDraft = false;
         SelectedEntryId = null;
         SelectedFolderId = null;
@@ -468,6 +470,7 @@ public sealed class AppState : IAsyncDisposable
             await Vault.DeleteFolderAsync(id);
             if (SelectedFolderId == id) SelectedFolderId = null;
             Draft = null;
+            DraftDirty = false;
             SelectedEntryId = null;
             IsEditingDraft = false;
             Notify("Folder deleted. Entries were kept.", ToastKind.Info);
@@ -743,6 +746,8 @@ public sealed class AppState : IAsyncDisposable
             await RunBusyAsync("Deleting your account and local vault…", () => _account.DeleteAccountAsync());
             FatalError = null;
             Draft = null;
+            DraftDirty = false;
+            IsNewEntry = false;
             IsEditingDraft = false;
             SelectedEntryId = null;
             SelectedFolderId = null;
