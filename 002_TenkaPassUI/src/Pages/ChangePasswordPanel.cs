@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using TenkaPass.UI.Components;
 using TenkaPass.UI.Services;
 
 namespace TenkaPass.UI.Pages;
@@ -19,32 +21,39 @@ public class ChangePasswordPanel : AppComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-        __builder.OpenComponent<TenkaPass.UI.Components.Modal>(0); __builder.AddAttribute(1, "Title", "Change master password"); __builder.AddAttribute(2, "Subtitle", "Rotates the salt and encryption keys, then re-encrypts the whole vault."); __builder.AddAttribute(3, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, new global::System.Action(() => App.CloseChangePassword())))); __builder.AddAttribute(4, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+        __builder.OpenComponent<Modal>(0);
+        __builder.AddAttribute(1, "Title", "Change master password");
+        __builder.AddAttribute(2, "Subtitle", "Rotates the salt and encryption keys, then re-encrypts the whole vault.");
+        __builder.AddAttribute(3, "OnClose", EventCallback.Factory.Create(this, App.CloseChangePassword));
+        __builder.AddAttribute(4, "ChildContent", (RenderFragment)(__builder2 =>
         {
             __builder2.OpenElement(5, "div");
             __builder2.AddAttribute(6, "class", "warn-box");
-            __builder2.OpenComponent<TenkaPass.UI.Components.Icon>(7);
-            __builder2.AddAttribute(8, "Name", "alert"); __builder2.AddAttribute(9, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(17));
+            __builder2.OpenComponent<Icon>(7);
+            __builder2.AddAttribute(8, "Name", "alert");
+            __builder2.AddAttribute(9, "Size", 17);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(10, "\n        ");
             __builder2.AddMarkupContent(11, "<span>After this, your other devices need the new password. They will download the re-encrypted vault on their next sync.</span>");
             __builder2.CloseElement();
-            if (error is not null) {
-            __builder2.OpenElement(12, "div");
-            __builder2.AddAttribute(13, "class", "error");
-            __builder2.OpenComponent<TenkaPass.UI.Components.Icon>(14);
-            __builder2.AddAttribute(15, "Name", "alert"); __builder2.AddAttribute(16, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(17));
-            __builder2.CloseComponent();
-            __builder2.OpenElement(17, "span");
-            __builder2.AddContent(18, error);
-            __builder2.CloseElement();
-            __builder2.CloseElement();
+            if (error is not null)
+            {
+                __builder2.OpenElement(12, "div");
+                __builder2.AddAttribute(13, "class", "error");
+                __builder2.OpenComponent<Icon>(14);
+                __builder2.AddAttribute(15, "Name", "alert");
+                __builder2.AddAttribute(16, "Size", 17);
+                __builder2.CloseComponent();
+                __builder2.OpenElement(17, "span");
+                __builder2.AddContent(18, error);
+                __builder2.CloseElement();
+                __builder2.CloseElement();
             }
             __builder2.OpenElement(19, "form");
-            __builder2.AddAttribute(20, "onsubmit", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.EventArgs>(this, SubmitAsync));
+            __builder2.AddAttribute(20, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, SubmitAsync));
             // Stops the browser's native form submission and page reload so that only SubmitAsync
             // handles the submit.
-            Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventPreventDefaultAttribute(__builder2, 21, "onsubmit", true);
+            __builder2.AddEventPreventDefaultAttribute(21, "onsubmit", true);
             __builder2.AddAttribute(22, "class", "col");
             __builder2.OpenElement(23, "div");
             __builder2.AddAttribute(24, "class", "field");
@@ -61,18 +70,19 @@ public class ChangePasswordPanel : AppComponentBase
             // Caps input at 256 characters in the browser only; SubmitAsync does not check the
             // length itself.
             __builder2.AddAttribute(33, "maxlength", "256");
-            __builder2.AddAttribute(34, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(current));
-            __builder2.AddAttribute(35, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string?>(this, __value => current = __value ?? "", current));
+            __builder2.AddAttribute(34, "value", BindConverter.FormatValue(current));
+            __builder2.AddAttribute(35, "onchange", EventCallback.Factory.CreateBinder<string?>(this, value => current = value ?? "", current));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(36, "\n                ");
             __builder2.OpenElement(37, "button");
             __builder2.AddAttribute(38, "type", "button");
             __builder2.AddAttribute(39, "class", "btn icon inline-action");
-            __builder2.AddAttribute(40, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => show = !show));
+            __builder2.AddAttribute(40, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => show = !show));
             __builder2.AddAttribute(41, "aria-label", "Show passwords");
-            __builder2.OpenComponent<TenkaPass.UI.Components.Icon>(42);
-            __builder2.AddAttribute(43, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(show ? "eye-off" : "eye")); __builder2.AddAttribute(44, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+            __builder2.OpenComponent<Icon>(42);
+            __builder2.AddAttribute(43, "Name", show ? "eye-off" : "eye");
+            __builder2.AddAttribute(44, "Size", 16);
             __builder2.CloseComponent();
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -87,10 +97,10 @@ public class ChangePasswordPanel : AppComponentBase
             __builder2.AddAttribute(52, "type", show ? "text" : "password");
             __builder2.AddAttribute(53, "autocomplete", "new-password");
             __builder2.AddAttribute(54, "maxlength", "256");
-            __builder2.AddAttribute(55, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(next));
+            __builder2.AddAttribute(55, "value", BindConverter.FormatValue(next));
             // Bound on oninput rather than onchange so the strength bar updates while typing; the
             // current and confirm fields only update when they lose focus or the form submits.
-            __builder2.AddAttribute(56, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string?>(this, __value => next = __value ?? "", next));
+            __builder2.AddAttribute(56, "oninput", EventCallback.Factory.CreateBinder<string?>(this, value => next = value ?? "", next));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(57, "\n            ");
@@ -101,12 +111,7 @@ public class ChangePasswordPanel : AppComponentBase
             __builder2.OpenElement(62, "span");
             // The style string is assembled as "width:{Percent}%; background:{Color};", so a
             // Percent of 40 gives a bar 40% wide.
-            string[] __args1 = new string[] { "width:", "", "", "", "" };
-            __args1[1] = strength.Percent.ToString();
-            __args1[2] = "%; background:";
-            __args1[3] = strength.Color;
-            __args1[4] = ";";
-            __builder2.AddAttribute(63, "style", string.Concat(__args1));
+            __builder2.AddAttribute(63, "style", "width:" + strength.Percent + "%; background:" + strength.Color + ";");
             __builder2.CloseElement();
             __builder2.CloseElement();
             __builder2.AddMarkupContent(64, "\n                ");
@@ -131,8 +136,8 @@ public class ChangePasswordPanel : AppComponentBase
             __builder2.AddAttribute(77, "type", show ? "text" : "password");
             __builder2.AddAttribute(78, "autocomplete", "new-password");
             __builder2.AddAttribute(79, "maxlength", "256");
-            __builder2.AddAttribute(80, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(confirm));
-            __builder2.AddAttribute(81, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string?>(this, __value => confirm = __value ?? "", confirm));
+            __builder2.AddAttribute(80, "value", BindConverter.FormatValue(confirm));
+            __builder2.AddAttribute(81, "onchange", EventCallback.Factory.CreateBinder<string?>(this, value => confirm = value ?? "", confirm));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -145,7 +150,7 @@ public class ChangePasswordPanel : AppComponentBase
             __builder2.AddAttribute(88, "class", "btn ghost");
             // Cancel and the modal's own close both call App.CloseChangePassword, so any typed
             // values are dropped without being submitted.
-            __builder2.AddAttribute(89, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => App.CloseChangePassword()));
+            __builder2.AddAttribute(89, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseChangePassword));
             __builder2.AddContent(90, "Cancel");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(91, "\n            ");
@@ -155,14 +160,15 @@ public class ChangePasswordPanel : AppComponentBase
             // Only the submit button is disabled while busy; the inputs stay editable, although
             // their values were already passed to the call when it started.
             __builder2.AddAttribute(95, "disabled", busy);
-            __builder2.OpenComponent<TenkaPass.UI.Components.Icon>(96);
+            __builder2.OpenComponent<Icon>(96);
             __builder2.AddAttribute(97, "Name", "key");
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(98, " Change password\n            ");
             __builder2.CloseElement();
             __builder2.CloseElement();
             __builder2.CloseElement();
-        })); __builder.CloseComponent();
+        }));
+        __builder.CloseComponent();
     }
 
     /// <summary>

@@ -52,7 +52,7 @@ public class GeneratorPanel : AppComponentBase
             // The copy button always copies App.GeneratorResult as it is at click time, not the
             // value shown at render, so a regenerate between render and click copies the newer
             // password.
-            __builder2.AddAttribute<MouseEventArgs>(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
+            __builder2.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                 () => App.CopyAsync(App.GeneratorResult, "Password", true)));
             __builder2.OpenComponent<Icon>(16);
             __builder2.AddComponentParameter(17, "Name", "copy");
@@ -100,7 +100,7 @@ public class GeneratorPanel : AppComponentBase
             __builder2.AddAttribute(45, "value", length);
             // Bound to oninput rather than onchange, so the password is regenerated on every step
             // while dragging, not just on release.
-            __builder2.AddAttribute<ChangeEventArgs>(46, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnLengthChanged));
+            __builder2.AddAttribute(46, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnLengthChanged));
             __builder2.CloseElement();
             __builder2.AddMarkupContent(47, "\n            ");
             __builder2.OpenElement(48, "span");
@@ -121,9 +121,9 @@ public class GeneratorPanel : AppComponentBase
             // Each checkbox writes its flag and then regenerates immediately, so the shown
             // password always matches the visible options. Unticking every set is not blocked
             // here.
-            __builder2.AddAttribute<ChangeEventArgs>(60, "onchange", EventCallback.Factory.CreateBinder<bool>(this, __value =>
+            __builder2.AddAttribute(60, "onchange", EventCallback.Factory.CreateBinder<bool>(this, value =>
             {
-                lowercase = __value;
+                lowercase = value;
                 Apply();
             }, lowercase));
             // Tells the renderer that the browser updates "checked" itself, so the diff does not
@@ -138,9 +138,9 @@ public class GeneratorPanel : AppComponentBase
             __builder2.OpenElement(65, "input");
             __builder2.AddAttribute(66, "type", "checkbox");
             __builder2.AddAttribute(67, "checked", BindConverter.FormatValue(uppercase));
-            __builder2.AddAttribute<ChangeEventArgs>(68, "onchange", EventCallback.Factory.CreateBinder<bool>(this, __value =>
+            __builder2.AddAttribute(68, "onchange", EventCallback.Factory.CreateBinder<bool>(this, value =>
             {
-                uppercase = __value;
+                uppercase = value;
                 Apply();
             }, uppercase));
             __builder2.SetUpdatesAttributeName("checked");
@@ -153,9 +153,9 @@ public class GeneratorPanel : AppComponentBase
             __builder2.OpenElement(73, "input");
             __builder2.AddAttribute(74, "type", "checkbox");
             __builder2.AddAttribute(75, "checked", BindConverter.FormatValue(digits));
-            __builder2.AddAttribute<ChangeEventArgs>(76, "onchange", EventCallback.Factory.CreateBinder<bool>(this, __value =>
+            __builder2.AddAttribute(76, "onchange", EventCallback.Factory.CreateBinder<bool>(this, value =>
             {
-                digits = __value;
+                digits = value;
                 Apply();
             }, digits));
             __builder2.SetUpdatesAttributeName("checked");
@@ -168,9 +168,9 @@ public class GeneratorPanel : AppComponentBase
             __builder2.OpenElement(81, "input");
             __builder2.AddAttribute(82, "type", "checkbox");
             __builder2.AddAttribute(83, "checked", BindConverter.FormatValue(symbols));
-            __builder2.AddAttribute<ChangeEventArgs>(84, "onchange", EventCallback.Factory.CreateBinder<bool>(this, __value =>
+            __builder2.AddAttribute(84, "onchange", EventCallback.Factory.CreateBinder<bool>(this, value =>
             {
-                symbols = __value;
+                symbols = value;
                 Apply();
             }, symbols));
             __builder2.SetUpdatesAttributeName("checked");
@@ -183,9 +183,9 @@ public class GeneratorPanel : AppComponentBase
             __builder2.OpenElement(89, "input");
             __builder2.AddAttribute(90, "type", "checkbox");
             __builder2.AddAttribute(91, "checked", BindConverter.FormatValue(avoidAmbiguous));
-            __builder2.AddAttribute<ChangeEventArgs>(92, "onchange", EventCallback.Factory.CreateBinder<bool>(this, __value =>
+            __builder2.AddAttribute(92, "onchange", EventCallback.Factory.CreateBinder<bool>(this, value =>
             {
-                avoidAmbiguous = __value;
+                avoidAmbiguous = value;
                 Apply();
             }, avoidAmbiguous));
             __builder2.SetUpdatesAttributeName("checked");
@@ -201,7 +201,7 @@ public class GeneratorPanel : AppComponentBase
             __builder2.AddAttribute(99, "class", "btn");
             // Regenerate reuses Apply, which also rewrites the stored options; they are unchanged
             // at that point, so only the password changes.
-            __builder2.AddAttribute<MouseEventArgs>(100, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Apply));
+            __builder2.AddAttribute(100, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Apply));
             __builder2.OpenComponent<Icon>(101);
             __builder2.AddComponentParameter(102, "Name", "refresh");
             __builder2.CloseComponent();
@@ -211,14 +211,14 @@ public class GeneratorPanel : AppComponentBase
             __builder2.OpenElement(105, "button");
             __builder2.AddAttribute(106, "type", "button");
             __builder2.AddAttribute(107, "class", "btn ghost");
-            __builder2.AddAttribute<MouseEventArgs>(108, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseGenerator));
+            __builder2.AddAttribute(108, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseGenerator));
             __builder2.AddContent(109, "Close");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(110, "\n        ");
             __builder2.OpenElement(111, "button");
             __builder2.AddAttribute(112, "type", "button");
             __builder2.AddAttribute(113, "class", "btn primary");
-            __builder2.AddAttribute<MouseEventArgs>(114, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.UseGeneratedPassword));
+            __builder2.AddAttribute(114, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.UseGeneratedPassword));
             __builder2.OpenComponent<Icon>(115);
             __builder2.AddComponentParameter(116, "Name", "check");
             __builder2.CloseComponent();

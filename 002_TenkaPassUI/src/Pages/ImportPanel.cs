@@ -49,7 +49,7 @@ public class ImportPanel : AppComponentBase
             __builder2.OpenElement(23, "button");
             __builder2.AddAttribute(24, "type", "button");
             __builder2.AddAttribute(25, "class", "btn");
-            __builder2.AddAttribute<MouseEventArgs>(26, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.PickImportFileAsync));
+            __builder2.AddAttribute(26, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.PickImportFileAsync));
             __builder2.OpenComponent<Icon>(27);
             __builder2.AddComponentParameter(28, "Name", "upload");
             __builder2.CloseComponent();
@@ -75,7 +75,7 @@ public class ImportPanel : AppComponentBase
             }
 
             __builder2.OpenElement(37, "form");
-            __builder2.AddAttribute<EventArgs>(38, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, SubmitAsync));
+            __builder2.AddAttribute(38, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, SubmitAsync));
             // Stops the browser's native form submission so pressing Enter or the submit button
             // runs SubmitAsync without reloading the page.
             __builder2.AddEventPreventDefaultAttribute(39, "onsubmit", true);
@@ -93,7 +93,7 @@ public class ImportPanel : AppComponentBase
             __builder2.AddAttribute(51, "value", BindConverter.FormatValue(App.ImportPassword));
             // Bound on change, not on input, so App.ImportPassword is updated when the field
             // commits, which happens before the submit event fires.
-            __builder2.AddAttribute<ChangeEventArgs>(52, "onchange", EventCallback.Factory.CreateBinder<string?>(this, __value => App.ImportPassword = __value, App.ImportPassword));
+            __builder2.AddAttribute(52, "onchange", EventCallback.Factory.CreateBinder<string?>(this, value => App.ImportPassword = value, App.ImportPassword));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -104,7 +104,7 @@ public class ImportPanel : AppComponentBase
             __builder2.OpenElement(57, "button");
             __builder2.AddAttribute(58, "type", "button");
             __builder2.AddAttribute(59, "class", "btn ghost");
-            __builder2.AddAttribute<MouseEventArgs>(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseImport));
+            __builder2.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseImport));
             __builder2.AddContent(61, "Cancel");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(62, "\n            ");

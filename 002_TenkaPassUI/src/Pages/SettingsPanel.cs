@@ -1,9 +1,12 @@
 namespace TenkaPass.UI.Pages;
 
+using System.Globalization;
+using System.Text;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using TenkaPass.Core.Models;
+using TenkaPass.Core.Serialization;
 using TenkaPass.UI.Components;
 using TenkaPass.UI.Services;
 
@@ -65,7 +68,7 @@ public class SettingsPanel : AppComponentBase
     /// </summary>
     private long EnvelopeBytes => App.Vault.Envelope is null
         ? 0
-        : System.Text.Encoding.UTF8.GetByteCount(TenkaPass.Core.Serialization.TenkaPassJson.Serialize(App.Vault.Envelope));
+        : Encoding.UTF8.GetByteCount(TenkaPassJson.Serialize(App.Vault.Envelope));
 
     /// <summary>
     /// Whole kilobytes, truncated, and never below 1. For example, 2500 bytes shows "2 KB", and
@@ -328,8 +331,8 @@ public class SettingsPanel : AppComponentBase
         __builder.AddComponentParameter(1, "Title", "Settings");
         __builder.AddComponentParameter(2, "Subtitle", "Account, plan, security and backups. Settings are stored locally and never contain secrets.");
         __builder.AddComponentParameter(3, "Width", "wide");
-        __builder.AddComponentParameter(4, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, App.CloseSettings)));
-        __builder.AddAttribute(5, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
+        __builder.AddComponentParameter(4, "OnClose", EventCallback.Factory.Create(this, App.CloseSettings));
+        __builder.AddAttribute(5, "ChildContent", (RenderFragment)(__builder2 =>
         {
             // The single inline error slot for every action on this panel. Each action clears it
             // before it starts.
@@ -339,7 +342,7 @@ public class SettingsPanel : AppComponentBase
                 __builder2.AddAttribute(7, "class", "error");
                 __builder2.OpenComponent<Icon>(8);
                 __builder2.AddComponentParameter(9, "Name", "alert");
-                __builder2.AddComponentParameter(10, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(17));
+                __builder2.AddComponentParameter(10, "Size", 17);
                 __builder2.CloseComponent();
                 __builder2.OpenElement(11, "span");
                 __builder2.AddContent(12, error);
@@ -373,8 +376,8 @@ public class SettingsPanel : AppComponentBase
                 // is told to unlock in order to reconnect.
                 __builder2.AddAttribute(27, "class", "chip " + (App.IsSignedIn ? "good" : ""));
                 __builder2.OpenComponent<Icon>(28);
-                __builder2.AddComponentParameter(29, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(App.IsSignedIn ? "check" : "alert"));
-                __builder2.AddComponentParameter(30, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+                __builder2.AddComponentParameter(29, "Name", App.IsSignedIn ? "check" : "alert");
+                __builder2.AddComponentParameter(30, "Size", 13);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(31, "\n                    ");
                 __builder2.AddContent(32, App.IsSignedIn ? "Signed in" : "Session expired — unlock to reconnect");
@@ -384,7 +387,7 @@ public class SettingsPanel : AppComponentBase
                 __builder2.AddAttribute(35, "class", "chip");
                 __builder2.OpenComponent<Icon>(36);
                 __builder2.AddComponentParameter(37, "Name", "user");
-                __builder2.AddComponentParameter(38, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+                __builder2.AddComponentParameter(38, "Size", 13);
                 __builder2.CloseComponent();
                 __builder2.AddContent(39, " ");
                 __builder2.AddContent(40, App.Account.Email);
@@ -397,7 +400,7 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(42, "class", "chip");
                     __builder2.OpenComponent<Icon>(43);
                     __builder2.AddComponentParameter(44, "Name", "alert");
-                    __builder2.AddComponentParameter(45, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+                    __builder2.AddComponentParameter(45, "Size", 13);
                     __builder2.CloseComponent();
                     __builder2.AddContent(46, " Email not verified");
                     __builder2.CloseElement();
@@ -410,7 +413,7 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(49, "class", "warn-box");
                     __builder2.OpenComponent<Icon>(50);
                     __builder2.AddComponentParameter(51, "Name", "alert");
-                    __builder2.AddComponentParameter(52, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(17));
+                    __builder2.AddComponentParameter(52, "Size", 17);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(53, "\n                    ");
                     __builder2.AddMarkupContent(54, "<span>\n                        Verify your email to keep the full free plan. Unverified accounts and their vaults are\n                        removed from the server after 7 days.\n                    </span>");
@@ -421,13 +424,13 @@ public class SettingsPanel : AppComponentBase
                     __builder2.OpenElement(58, "button");
                     __builder2.AddAttribute(59, "type", "button");
                     __builder2.AddAttribute(60, "class", "btn small");
-                    __builder2.AddAttribute(61, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ResendVerificationAsync));
+                    __builder2.AddAttribute(61, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResendVerificationAsync));
                     // Shares the busy flag with the billing and plan buttons, so only one server
                     // call from this panel runs at a time.
                     __builder2.AddAttribute(62, "disabled", busy);
                     __builder2.OpenComponent<Icon>(63);
                     __builder2.AddComponentParameter(64, "Name", "refresh");
-                    __builder2.AddComponentParameter(65, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                    __builder2.AddComponentParameter(65, "Size", 15);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(66, " Resend verification email\n                    ");
                     __builder2.CloseElement();
@@ -440,12 +443,12 @@ public class SettingsPanel : AppComponentBase
                 __builder2.OpenElement(71, "button");
                 __builder2.AddAttribute(72, "type", "button");
                 __builder2.AddAttribute(73, "class", "btn small");
-                __builder2.AddAttribute(74, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ConnectAsync));
+                __builder2.AddAttribute(74, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ConnectAsync));
                 // Reconnect needs the unlocked vault, so it is disabled while locked.
                 __builder2.AddAttribute(75, "disabled", !App.Vault.IsUnlocked);
                 __builder2.OpenComponent<Icon>(76);
                 __builder2.AddComponentParameter(77, "Name", "refresh");
-                __builder2.AddComponentParameter(78, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                __builder2.AddComponentParameter(78, "Size", 15);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(79, " Reconnect\n                ");
                 __builder2.CloseElement();
@@ -453,10 +456,10 @@ public class SettingsPanel : AppComponentBase
                 __builder2.OpenElement(81, "button");
                 __builder2.AddAttribute(82, "type", "button");
                 __builder2.AddAttribute(83, "class", "btn small ghost");
-                __builder2.AddAttribute(84, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SignOutAsync));
+                __builder2.AddAttribute(84, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SignOutAsync));
                 __builder2.OpenComponent<Icon>(85);
                 __builder2.AddComponentParameter(86, "Name", "logout");
-                __builder2.AddComponentParameter(87, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                __builder2.AddComponentParameter(87, "Size", 15);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(88, " Sign out\n                ");
                 __builder2.CloseElement();
@@ -475,10 +478,10 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(96, "class", "input mono");
                     __builder2.AddAttribute(97, "placeholder", "https://tenkapass.example/");
                     __builder2.AddAttribute(98, "spellcheck", "false");
-                    __builder2.AddAttribute(99, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.AccountServerUrl));
+                    __builder2.AddAttribute(99, "value", BindConverter.FormatValue(Settings.AccountServerUrl));
                     // Binds on change, not per keystroke, so the stored URL updates only when the
                     // field loses focus or Enter is pressed.
-                    __builder2.AddAttribute(100, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.AccountServerUrl = __value, Settings.AccountServerUrl));
+                    __builder2.AddAttribute(100, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.AccountServerUrl = value, Settings.AccountServerUrl));
                     __builder2.SetUpdatesAttributeName("value");
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(101, "\n                    ");
@@ -504,17 +507,17 @@ public class SettingsPanel : AppComponentBase
                 // checks the length.
                 __builder2.AddAttribute(114, "maxlength", "320");
                 __builder2.AddAttribute(115, "autocomplete", "username");
-                __builder2.AddAttribute(116, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(linkEmail));
+                __builder2.AddAttribute(116, "value", BindConverter.FormatValue(linkEmail));
                 // Binds on every keystroke, so linkEmail is current when the Link click handler
                 // runs.
-                __builder2.AddAttribute(117, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => linkEmail = __value, linkEmail));
+                __builder2.AddAttribute(117, "oninput", EventCallback.Factory.CreateBinder(this, value => linkEmail = value, linkEmail));
                 __builder2.SetUpdatesAttributeName("value");
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(118, "\n                    ");
                 __builder2.OpenElement(119, "button");
                 __builder2.AddAttribute(120, "type", "button");
                 __builder2.AddAttribute(121, "class", "btn primary");
-                __builder2.AddAttribute(122, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, LinkAsync));
+                __builder2.AddAttribute(122, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LinkAsync));
                 // Linking needs the unlocked vault and no other call in flight.
                 __builder2.AddAttribute(123, "disabled", busy || !App.Vault.IsUnlocked);
                 // The spinner replaces the icon while busy, so the button width stays steady.
@@ -526,7 +529,7 @@ public class SettingsPanel : AppComponentBase
                 {
                     __builder2.OpenComponent<Icon>(125);
                     __builder2.AddComponentParameter(126, "Name", "cloud");
-                    __builder2.AddComponentParameter(127, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+                    __builder2.AddComponentParameter(127, "Size", 16);
                     __builder2.CloseComponent();
                 }
                 __builder2.AddMarkupContent(128, "                        Link account\n                    ");
@@ -545,8 +548,8 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(136, "class", "input mono");
                     __builder2.AddAttribute(137, "placeholder", "https://tenkapass.example/");
                     __builder2.AddAttribute(138, "spellcheck", "false");
-                    __builder2.AddAttribute(139, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.AccountServerUrl));
-                    __builder2.AddAttribute(140, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.AccountServerUrl = __value, Settings.AccountServerUrl));
+                    __builder2.AddAttribute(139, "value", BindConverter.FormatValue(Settings.AccountServerUrl));
+                    __builder2.AddAttribute(140, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.AccountServerUrl = value, Settings.AccountServerUrl));
                     __builder2.SetUpdatesAttributeName("value");
                     __builder2.CloseElement();
                     __builder2.CloseElement();
@@ -557,8 +560,8 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(143, "class", "check-row");
             __builder2.OpenElement(144, "input");
             __builder2.AddAttribute(145, "type", "checkbox");
-            __builder2.AddAttribute(146, "checked", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.AutoSync));
-            __builder2.AddAttribute(147, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.AutoSync = __value, Settings.AutoSync));
+            __builder2.AddAttribute(146, "checked", BindConverter.FormatValue(Settings.AutoSync));
+            __builder2.AddAttribute(147, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.AutoSync = value, Settings.AutoSync));
             __builder2.SetUpdatesAttributeName("checked");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(148, " Sync automatically after changes and every\n            ");
@@ -572,8 +575,8 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(154, "max", "600");
             // Numbers are formatted and parsed with the invariant culture, so the value does not
             // depend on the user's locale.
-            __builder2.AddAttribute(155, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.SyncIntervalSeconds, System.Globalization.CultureInfo.InvariantCulture));
-            __builder2.AddAttribute(156, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.SyncIntervalSeconds = __value, Settings.SyncIntervalSeconds, System.Globalization.CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(155, "value", BindConverter.FormatValue(Settings.SyncIntervalSeconds, CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(156, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.SyncIntervalSeconds = value, Settings.SyncIntervalSeconds, CultureInfo.InvariantCulture));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(157, "\n            seconds\n        ");
@@ -583,8 +586,8 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(160, "class", "check-row");
             __builder2.OpenElement(161, "input");
             __builder2.AddAttribute(162, "type", "checkbox");
-            __builder2.AddAttribute(163, "checked", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.SyncOnStartup));
-            __builder2.AddAttribute(164, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.SyncOnStartup = __value, Settings.SyncOnStartup));
+            __builder2.AddAttribute(163, "checked", BindConverter.FormatValue(Settings.SyncOnStartup));
+            __builder2.AddAttribute(164, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.SyncOnStartup = value, Settings.SyncOnStartup));
             __builder2.SetUpdatesAttributeName("checked");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(165, " Pull the latest vault after unlock\n        ");
@@ -595,10 +598,10 @@ public class SettingsPanel : AppComponentBase
             __builder2.OpenElement(169, "button");
             __builder2.AddAttribute(170, "type", "button");
             __builder2.AddAttribute(171, "class", "btn small");
-            __builder2.AddAttribute(172, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SyncNowAsync));
+            __builder2.AddAttribute(172, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SyncNowAsync));
             __builder2.OpenComponent<Icon>(173);
             __builder2.AddComponentParameter(174, "Name", "refresh");
-            __builder2.AddComponentParameter(175, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+            __builder2.AddComponentParameter(175, "Size", 15);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(176, " Sync now\n            ");
             __builder2.CloseElement();
@@ -639,7 +642,7 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(201, "class", "progress");
             __builder2.OpenElement(202, "span");
             // Width comes from the clamped percent, always 0 to 100, or 4 when unlimited.
-            __builder2.AddAttribute(203, "style", "width:" + (EntryUsagePercent.ToString()) + "%;");
+            __builder2.AddAttribute(203, "style", "width:" + EntryUsagePercent + "%;");
             __builder2.CloseElement();
             __builder2.CloseElement();
             __builder2.AddMarkupContent(204, "\n                ");
@@ -659,7 +662,7 @@ public class SettingsPanel : AppComponentBase
             __builder2.OpenElement(215, "div");
             __builder2.AddAttribute(216, "class", "progress");
             __builder2.OpenElement(217, "span");
-            __builder2.AddAttribute(218, "style", "width:" + (EnvelopeUsagePercent.ToString()) + "%;");
+            __builder2.AddAttribute(218, "style", "width:" + EnvelopeUsagePercent + "%;");
             __builder2.CloseElement();
             __builder2.CloseElement();
             __builder2.AddMarkupContent(219, "\n                ");
@@ -683,7 +686,7 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(231, "rel", "noopener");
             __builder2.OpenComponent<Icon>(232);
             __builder2.AddComponentParameter(233, "Name", "user");
-            __builder2.AddComponentParameter(234, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+            __builder2.AddComponentParameter(234, "Size", 16);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(235, " Compare plans\n            ");
             __builder2.CloseElement();
@@ -710,7 +713,7 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(244, "class", "chip good");
                     __builder2.OpenComponent<Icon>(245);
                     __builder2.AddComponentParameter(246, "Name", "check");
-                    __builder2.AddComponentParameter(247, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+                    __builder2.AddComponentParameter(247, "Size", 13);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(248, "\n                        Plus · ");
                     // Only the exact value "year" shows yearly billing. Anything else, including
@@ -725,7 +728,7 @@ public class SettingsPanel : AppComponentBase
                         __builder2.AddAttribute(251, "class", "chip");
                         __builder2.OpenComponent<Icon>(252);
                         __builder2.AddComponentParameter(253, "Name", "refresh");
-                        __builder2.AddComponentParameter(254, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(13));
+                        __builder2.AddComponentParameter(254, "Size", 13);
                         __builder2.CloseComponent();
                         __builder2.AddMarkupContent(255, "\n                            Renews ");
                         __builder2.AddContent(256, ends.ToLocalTime().ToString("yyyy-MM-dd"));
@@ -738,11 +741,11 @@ public class SettingsPanel : AppComponentBase
                     __builder2.OpenElement(260, "button");
                     __builder2.AddAttribute(261, "type", "button");
                     __builder2.AddAttribute(262, "class", "btn small");
-                    __builder2.AddAttribute(263, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ManageBillingAsync));
+                    __builder2.AddAttribute(263, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ManageBillingAsync));
                     __builder2.AddAttribute(264, "disabled", busy);
                     __builder2.OpenComponent<Icon>(265);
                     __builder2.AddComponentParameter(266, "Name", "user");
-                    __builder2.AddComponentParameter(267, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                    __builder2.AddComponentParameter(267, "Size", 15);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(268, " Manage billing\n                    ");
                     __builder2.CloseElement();
@@ -750,11 +753,11 @@ public class SettingsPanel : AppComponentBase
                     __builder2.OpenElement(270, "button");
                     __builder2.AddAttribute(271, "type", "button");
                     __builder2.AddAttribute(272, "class", "btn small ghost");
-                    __builder2.AddAttribute(273, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RefreshPlanAsync));
+                    __builder2.AddAttribute(273, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshPlanAsync));
                     __builder2.AddAttribute(274, "disabled", busy);
                     __builder2.OpenComponent<Icon>(275);
                     __builder2.AddComponentParameter(276, "Name", "refresh");
-                    __builder2.AddComponentParameter(277, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                    __builder2.AddComponentParameter(277, "Size", 15);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(278, " Refresh plan\n                    ");
                     __builder2.CloseElement();
@@ -770,13 +773,13 @@ public class SettingsPanel : AppComponentBase
                     __builder2.OpenElement(284, "button");
                     __builder2.AddAttribute(285, "type", "button");
                     __builder2.AddAttribute(286, "class", "btn primary");
-                    __builder2.AddAttribute(287, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CheckoutAsync("month")));
+                    __builder2.AddAttribute(287, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CheckoutAsync("month")));
                     // Checkout needs a live session, not only an existing account. The hint below
                     // explains this while signed out.
                     __builder2.AddAttribute(288, "disabled", busy || !App.IsSignedIn);
                     __builder2.OpenComponent<Icon>(289);
                     __builder2.AddComponentParameter(290, "Name", "user");
-                    __builder2.AddComponentParameter(291, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+                    __builder2.AddComponentParameter(291, "Size", 16);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(292, " Plus · $1 / month\n                    ");
                     __builder2.CloseElement();
@@ -784,11 +787,11 @@ public class SettingsPanel : AppComponentBase
                     __builder2.OpenElement(294, "button");
                     __builder2.AddAttribute(295, "type", "button");
                     __builder2.AddAttribute(296, "class", "btn");
-                    __builder2.AddAttribute(297, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CheckoutAsync("year")));
+                    __builder2.AddAttribute(297, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CheckoutAsync("year")));
                     __builder2.AddAttribute(298, "disabled", busy || !App.IsSignedIn);
                     __builder2.OpenComponent<Icon>(299);
                     __builder2.AddComponentParameter(300, "Name", "user");
-                    __builder2.AddComponentParameter(301, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+                    __builder2.AddComponentParameter(301, "Size", 16);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(302, " Plus · $8 / year\n                        ");
                     __builder2.AddMarkupContent(303, "<span class=\"badge\">save 33%</span>");
@@ -806,11 +809,11 @@ public class SettingsPanel : AppComponentBase
                     __builder2.AddAttribute(309, "class", "btn small ghost");
                     // Refreshing the plan is not gated on a session, unlike checkout. It is
                     // blocked only while another call is running.
-                    __builder2.AddAttribute(310, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, RefreshPlanAsync));
+                    __builder2.AddAttribute(310, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RefreshPlanAsync));
                     __builder2.AddAttribute(311, "disabled", busy);
                     __builder2.OpenComponent<Icon>(312);
                     __builder2.AddComponentParameter(313, "Name", "refresh");
-                    __builder2.AddComponentParameter(314, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+                    __builder2.AddComponentParameter(314, "Size", 15);
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(315, " Already paid? Refresh plan\n                    ");
                     __builder2.CloseElement();
@@ -843,8 +846,8 @@ public class SettingsPanel : AppComponentBase
             // only.
             __builder2.AddAttribute(335, "min", "0");
             __builder2.AddAttribute(336, "max", "240");
-            __builder2.AddAttribute(337, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.AutoLockMinutes, System.Globalization.CultureInfo.InvariantCulture));
-            __builder2.AddAttribute(338, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.AutoLockMinutes = __value, Settings.AutoLockMinutes, System.Globalization.CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(337, "value", BindConverter.FormatValue(Settings.AutoLockMinutes, CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(338, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.AutoLockMinutes = value, Settings.AutoLockMinutes, CultureInfo.InvariantCulture));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -860,8 +863,8 @@ public class SettingsPanel : AppComponentBase
             // The browser enforces the 0 to 300 range only as a hint. The binder stores any parsed
             // integer.
             __builder2.AddAttribute(348, "max", "300");
-            __builder2.AddAttribute(349, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.ClipboardClearSeconds, System.Globalization.CultureInfo.InvariantCulture));
-            __builder2.AddAttribute(350, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.ClipboardClearSeconds = __value, Settings.ClipboardClearSeconds, System.Globalization.CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(349, "value", BindConverter.FormatValue(Settings.ClipboardClearSeconds, CultureInfo.InvariantCulture));
+            __builder2.AddAttribute(350, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.ClipboardClearSeconds = value, Settings.ClipboardClearSeconds, CultureInfo.InvariantCulture));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -873,10 +876,10 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(355, "type", "button");
             __builder2.AddAttribute(356, "class", "btn");
             // Changing the password happens in its own dialog. This button only opens it.
-            __builder2.AddAttribute(357, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, App.OpenChangePassword));
+            __builder2.AddAttribute(357, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.OpenChangePassword));
             __builder2.OpenComponent<Icon>(358);
             __builder2.AddComponentParameter(359, "Name", "key");
-            __builder2.AddComponentParameter(360, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+            __builder2.AddComponentParameter(360, "Size", 16);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(361, " Change master password\n            ");
             __builder2.CloseElement();
@@ -902,10 +905,10 @@ public class SettingsPanel : AppComponentBase
             __builder2.OpenElement(377, "button");
             __builder2.AddAttribute(378, "type", "button");
             __builder2.AddAttribute(379, "class", "btn");
-            __builder2.AddAttribute(380, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ExportAsync));
+            __builder2.AddAttribute(380, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportAsync));
             __builder2.OpenComponent<Icon>(381);
             __builder2.AddComponentParameter(382, "Name", "download");
-            __builder2.AddComponentParameter(383, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+            __builder2.AddComponentParameter(383, "Size", 16);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(384, " Export encrypted backup\n            ");
             __builder2.CloseElement();
@@ -915,10 +918,10 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(388, "class", "btn ghost");
             // Import is handled by the app's file picker. Its failures are not routed to this
             // panel's error slot.
-            __builder2.AddAttribute(389, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, App.PickImportFileAsync));
+            __builder2.AddAttribute(389, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.PickImportFileAsync));
             __builder2.OpenComponent<Icon>(390);
             __builder2.AddComponentParameter(391, "Name", "upload");
-            __builder2.AddComponentParameter(392, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+            __builder2.AddComponentParameter(392, "Size", 16);
             __builder2.CloseComponent();
             __builder2.AddMarkupContent(393, " Import\n            ");
             __builder2.CloseElement();
@@ -945,10 +948,10 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(410, "id", "device-name");
             __builder2.AddAttribute(411, "class", "input");
             __builder2.AddAttribute(412, "maxlength", "80");
-            __builder2.AddAttribute(413, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(Settings.DeviceName));
+            __builder2.AddAttribute(413, "value", BindConverter.FormatValue(Settings.DeviceName));
             // The 80-character cap is enforced by the browser only. The value is stored when the
             // field changes.
-            __builder2.AddAttribute(414, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => Settings.DeviceName = __value, Settings.DeviceName));
+            __builder2.AddAttribute(414, "onchange", EventCallback.Factory.CreateBinder(this, value => Settings.DeviceName = value, Settings.DeviceName));
             __builder2.SetUpdatesAttributeName("value");
             __builder2.CloseElement();
             __builder2.CloseElement();
@@ -996,11 +999,11 @@ public class SettingsPanel : AppComponentBase
                 __builder2.OpenElement(444, "button");
                 __builder2.AddAttribute(445, "type", "button");
                 __builder2.AddAttribute(446, "class", "btn danger");
-                __builder2.AddAttribute(447, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, DeleteAccountRequested));
+                __builder2.AddAttribute(447, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DeleteAccountRequested));
                 __builder2.AddAttribute(448, "disabled", !App.Vault.IsUnlocked);
                 __builder2.OpenComponent<Icon>(449);
                 __builder2.AddComponentParameter(450, "Name", "trash");
-                __builder2.AddComponentParameter(451, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+                __builder2.AddComponentParameter(451, "Size", 16);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(452, " Delete account and vault\n                ");
                 __builder2.CloseElement();
@@ -1013,10 +1016,10 @@ public class SettingsPanel : AppComponentBase
                 __builder2.OpenElement(455, "button");
                 __builder2.AddAttribute(456, "type", "button");
                 __builder2.AddAttribute(457, "class", "btn danger");
-                __builder2.AddAttribute(458, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, WipeRequested));
+                __builder2.AddAttribute(458, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, WipeRequested));
                 __builder2.OpenComponent<Icon>(459);
                 __builder2.AddComponentParameter(460, "Name", "trash");
-                __builder2.AddComponentParameter(461, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16));
+                __builder2.AddComponentParameter(461, "Size", 16);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(462, " Delete local vault\n                ");
                 __builder2.CloseElement();
@@ -1032,14 +1035,14 @@ public class SettingsPanel : AppComponentBase
             __builder2.AddAttribute(469, "class", "btn ghost");
             // Closes without saving or reverting. Edits already made through the bound inputs stay
             // on the shared settings object.
-            __builder2.AddAttribute(470, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, App.CloseSettings));
+            __builder2.AddAttribute(470, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, App.CloseSettings));
             __builder2.AddContent(471, "Cancel");
             __builder2.CloseElement();
             __builder2.AddMarkupContent(472, "\n        ");
             __builder2.OpenElement(473, "button");
             __builder2.AddAttribute(474, "type", "button");
             __builder2.AddAttribute(475, "class", "btn primary");
-            __builder2.AddAttribute(476, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveAsync));
+            __builder2.AddAttribute(476, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
             __builder2.OpenComponent<Icon>(477);
             __builder2.AddComponentParameter(478, "Name", "check");
             __builder2.CloseComponent();
