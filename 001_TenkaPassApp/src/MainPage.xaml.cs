@@ -1,6 +1,6 @@
 namespace TenkaPass.App
 {
-    public partial class MainPage : global::Microsoft.Maui.Controls.ContentPage
+    public partial class MainPage : ContentPage
     {
         /// <summary>
         /// Loads the XAML that mounts Home into index.html's #app element.

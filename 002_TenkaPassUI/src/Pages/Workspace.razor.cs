@@ -1,17 +1,14 @@
 namespace TenkaPass.UI.Pages
 {
     using System;
-    using System.Diagnostics.CodeAnalysis;
     using System.Linq;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Components;
     using Microsoft.AspNetCore.Components.Web;
     using Microsoft.AspNetCore.Components.Rendering;
-    using System.Runtime.CompilerServices;
     using TenkaPass.Core.Models;
     using TenkaPass.UI.Components;
     using TenkaPass.UI.Services;
-    using TenkaPass;
     /// <summary>
     /// The main workspace: folder navigation, entry list and detail editor.
     /// </summary>

@@ -474,12 +474,12 @@ public sealed class AccountService
                     // The current verifier still comes from the old key because the change has not
                     // been committed yet.
                     var currentVerifier = _vault.DeriveAccountVerifier();
-                    var next2 = VerifierFromKek(prepared.Sealed.KeyEncryptionKey);
+                    var nextVerifier = VerifierFromKek(prepared.Sealed.KeyEncryptionKey);
                     info = await _api.ChangePasswordAsync(token, new ChangePasswordRequest
                     {
                         CurrentAuthVerifier = currentVerifier,
                         Kdf = prepared.Sealed.Envelope.Kdf,
-                        AuthVerifier = next2,
+                        AuthVerifier = nextVerifier,
                         Envelope = TenkaPassJson.Serialize(prepared.Sealed.Envelope)
                     }, ct);
                 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using TenkaPass.Core;
 using TenkaPass.Core.Models;
 using TenkaPass.Core.Services;

@@ -8,7 +8,7 @@ namespace TenkaPass.UI.Services;
 public static class StrengthUi
 {
     /// <summary>Returns a 0–100 score, a strength label and a colour for the meter.</summary>
-    public static (int, string, string) Evaluate(string password)
+    public static (int Score, string Label, string Color) Evaluate(string password)
     {
         var bits = PasswordGenerator.EstimateEntropyBits(password);
         // Entropy above 100 bits still shows a full meter; the score is the bit count truncated to
