@@ -147,7 +147,7 @@ public sealed class UiTests(AccountServerFixture server) : IClassFixture<Account
         Assert.Single(Vault.Entries);
         await ConfirmAsync(home, "Delete");
         home.WaitForAssertion(() => Assert.Empty(Vault.Entries), Wait);
-        Assert.Empty(ListedTitles(home));
+        home.WaitForAssertion(() => Assert.Empty(ListedTitles(home)), Wait);
     }
 
     [Fact]
